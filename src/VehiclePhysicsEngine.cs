@@ -435,6 +435,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
             Vector3 input = _vehicleInputs[i];
 
             UpdateSteering(node, input.y, deltaTime);
+            UpdateThrottle(node, input.x, deltaTime);
 
             if (node.groundedWheels.count > 0)
             {
@@ -910,8 +911,6 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
 
     private void ApplyThrottle(VehicleNode node, Vector3 input, float deltaTime)
     {
-        UpdateThrottle(node, input.x, deltaTime);
-
         if (Mathf.Abs(input.x) > 0.01f)
         {
             ApplyForceToWheels(node, input.x);
