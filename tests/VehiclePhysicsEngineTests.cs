@@ -141,6 +141,23 @@ public sealed class VehiclePhysicsEngineTests : IDisposable
     }
 
     [Fact]
+    public void DriveForceTiltsDownByDownAngleForceAtMaxSpeed()
+    {
+        SetOnWheels(wheel =>
+        {
+            wheel.actorAcceleration.timeToMaxAcceleration = 0f;
+            wheel.wheelData.downAngleForce = 30f;
+        });
+        Body.velocity = new Vector3(0f, 0f, 20f);
+        _vehicle.movementInput = new Vector3(1f, 0f, 0f);
+        Build();
+        Program.RunFrames(4);
+
+        Assert.True(Body.velocity.z > 20f);
+        Assert.Equal(-Mathf.Tan(30f * Mathf.Deg2Rad), Body.velocity.y / (Body.velocity.z - 20f), 3);
+    }
+
+    [Fact]
     public void ThrottleRampsHalvesOnAChangedInputAndIsZeroInTheAir()
     {
         SetOnWheels(wheel => wheel.actorAcceleration.timeToMaxAcceleration = 1000f);
