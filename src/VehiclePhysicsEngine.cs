@@ -19,6 +19,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
     private ThreadSafeDictionary<int, FasterList<WheelNode>>        _antiRollPairsByVehicle;
     private DistanceComparer                                        _distanceComparer;
     private FasterListThreadSafe<Vector3>                           _vehicleInputs;
+    private FasterList<VehicleNode>                                 _gatheredVehicles;
     private FasterList<ForceCommand>                                _pendingForces;
     private FasterList<ForceCommand>                                _pendingVelocityChanges;
     private FasterList<WheelFrictionCommand>                        _wheelFrictionCommands;
@@ -32,6 +33,8 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
     private volatile bool                                           _forcesReady;
 
     private readonly WaitForFixedUpdate _waitForFixedUpdate = new WaitForFixedUpdate();
+    private readonly object             _simulationLock     = new object();
+    private readonly object             _commandsLock       = new object();
 
     [Inject]
     internal VehicleSettings Settings { private get; set; }
@@ -45,6 +48,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
         _antiRollPairsByVehicle = new ThreadSafeDictionary<int, FasterList<WheelNode>>(20);
         _distanceComparer       = new DistanceComparer();
         _vehicleInputs          = new FasterListThreadSafe<Vector3>(new FasterList<Vector3>());
+        _gatheredVehicles       = new FasterList<VehicleNode>();
         _pendingForces          = new FasterList<ForceCommand>(20);
         _pendingVelocityChanges = new FasterList<ForceCommand>(20);
         _wheelFrictionCommands  = new FasterList<WheelFrictionCommand>(20);
@@ -177,7 +181,12 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
 
             lastTime = DateTime.Now;
 
-            GatherVehicleStates();
+            // A simulation still running ends before the inputs and states that it reads are
+            // gathered anew.
+            lock (_simulationLock)
+            {
+                GatherVehicleStates();
+            }
 
             // Simulate runs on a worker thread against snapshots gathered just before. It must not
             // touch Unity objects directly, which is why results are queued as commands.
@@ -197,12 +206,16 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
             MultiThreadRunner.MemoryBarrier();
 
             // Commands are applied at most once per frame, and only after a finished simulation
-            // has published them.
-            if (lastFrame != Time.frameCount && _forcesReady)
+            // has published them. The lock keeps a new simulation from withdrawing them while they
+            // are applied.
+            lock (_commandsLock)
             {
-                lastFrame = Time.frameCount;
+                if (lastFrame != Time.frameCount && _forcesReady)
+                {
+                    lastFrame = Time.frameCount;
 
-                ApplyPendingForcesToRB();
+                    ApplyPendingForcesToRB();
+                }
             }
 
             yield return null;
@@ -214,12 +227,14 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
         var vehicles = nodesDB.QueryNodes<VehicleNode>();
 
         _vehicleInputs.Clear();
+        _gatheredVehicles.Clear();
 
         for (int i = 0; i < vehicles.Count; i++)
         {
             VehicleNode node = vehicles[i];
 
             _vehicleInputs.Add(GetLocalVelocity(vehicles[i]));
+            _gatheredVehicles.Add(node);
 
             SetupState(node);
             SetupAllWheelsState(node);
@@ -393,9 +408,14 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
 
     private void Simulate(float deltaTime)
     {
-        // The apply routine skips any frame while this is false, so it never reads the command
-        // lists while they are being cleared and refilled.
-        _forcesReady = false;
+        // Withdrawn under the apply routine's lock, so an apply in progress ends first. The routine
+        // then skips any frame while this is false, so it never reads the command lists while they
+        // are being cleared and refilled.
+        lock (_commandsLock)
+        {
+            _forcesReady = false;
+        }
+
         MultiThreadRunner.MemoryBarrier();
 
         _wheelFrictionCommands.Clear();
@@ -404,7 +424,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
         _pendingTorques.Clear();
         _steerCommands.Clear();
 
-        var vehicles = nodesDB.QueryNodes<VehicleNode>();
+        var vehicles = _gatheredVehicles;
 
         for (int i = 0; i < vehicles.Count; i++)
         {
@@ -430,8 +450,8 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
 
             AddDownForceToApply(node);
 
-            // Inputs were gathered in the same query order on the main thread. This index only
-            // matches if the vehicle list has not changed between gather and simulate.
+            // Inputs were gathered on the main thread in the order of the gathered vehicles, so this
+            // index matches even when vehicles are added or removed in between.
             Vector3 input = _vehicleInputs[i];
 
             UpdateSteering(node, input.y, deltaTime);
@@ -526,18 +546,16 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
                     }
                 }
 
-                // Only left-side wheels are scanned. A vehicle with steering to recalculate but no
-                // left wheel leaves these null.
-                TransformState front = frontMost.transformState.TTS;
-                TransformState rear = rearMost.transformState.TTS;
-
                 float steeringRatio = 1f;
 
                 // A ratio other than 1 is only computed when the front-most and rear-most left
-                // wheels differ and exactly one of them steers. With both or neither steering, the
-                // ratio stays 1.
-                if (frontMost != rearMost && frontMost.actorSteering.steerable != rearMost.actorSteering.steerable)
+                // wheels differ and exactly one of them steers. With both or neither steering, or
+                // with no left wheel to scan, the ratio stays 1.
+                if (frontMost != null && frontMost != rearMost && frontMost.actorSteering.steerable != rearMost.actorSteering.steerable)
                 {
+                    TransformState front = frontMost.transformState.TTS;
+                    TransformState rear = rearMost.transformState.TTS;
+
                     float wheelBase = front.localPosition.z - rear.localPosition.z;
 
                     WheelNode steeringWheel = frontMost.actorSteering.steerable ? frontMost : rearMost;
@@ -898,8 +916,10 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
                 nodes += 1;
             }
 
-            // The average excludes disabled wheels. With every wheel disabled, nodes is 0 and the
-            // reciprocal becomes infinity.
+            // The average excludes disabled wheels. With every wheel disabled there is none to
+            // take, and the last averages stay.
+            if (nodes == 0) return;
+
             var onePercent = 1 / nodes;
 
             node.throttle.acceleration = acceleration * onePercent;
@@ -1338,7 +1358,10 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
         /// </summary>
         public bool MoveNext()
         {
-            _engine.Simulate(_engine._deltaTime);
+            lock (_engine._simulationLock)
+            {
+                _engine.Simulate(_engine._deltaTime);
+            }
 
             return false;
         }

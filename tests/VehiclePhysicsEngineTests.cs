@@ -249,6 +249,17 @@ public sealed class VehiclePhysicsEngineTests : IDisposable
     }
 
     [Fact]
+    public void AVehicleWithoutALeftWheelSteersWithTheRatioAtOne()
+    {
+        _vehicle.movementInput = new Vector3(0f, 1f, 0f);
+        Build(_vehicle, _wheels[FRONT_RIGHT], _wheels[BACK_RIGHT]);
+        Program.RunFrames(4);
+
+        Assert.True(Collider(FRONT_RIGHT).steerAngle > 0f);
+        Assert.Equal(1f, _wheels[FRONT_RIGHT].actorSteering.maxSteeringMultiplier);
+    }
+
+    [Fact]
     public void CameraSteeringTakesTheCameraAngleWithinTheSettingsMaxAngle()
     {
         _engine.Settings = new VehicleSettings(true, 10f);
@@ -367,5 +378,18 @@ public sealed class VehiclePhysicsEngineTests : IDisposable
         Program.RunFrames(3);
 
         Assert.Equal(4f, _vehicle.throttle.acceleration);
+
+        // With every wheel disabled there is no average to take; enabled again, the wheels drive.
+        Body.angularVelocity = new Vector3(1f, 0f, 0f);
+        SetOnWheels(wheel => wheel.wheelState.isPartDisabled.value = true);
+        Program.RunFrames(3);
+        SetOnWheels(wheel => wheel.wheelState.isPartDisabled.value = false);
+
+        float speed = Body.velocity.z;
+
+        Program.RunFrames(4);
+
+        Assert.False(float.IsNaN(Body.angularVelocity.x));
+        Assert.True(Body.velocity.z > speed);
     }
 }
