@@ -10,9 +10,9 @@ using Svelto.Tasks;
 
 internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAddEngine, INodesEngine
 {
-    private const float  ASYMPTOTE_SLIP_ANGLE             = 0.2f;
-    private const float  SLIP_RUSH_CRITICAL_MOVING_SPEED  = 0.35f;
-    private const float  NO_SLIP_RUSH_CRITICAL_STILL_RUSH = 1e-06f;
+    private const float  ASYMPTOTE_SLIP_ANGLE           = 0.2f;
+    private const float  MOVING_FRICTION_SPEED_FRACTION = 0.35f;
+    private const float  MIN_MOTOR_TORQUE               = 1e-06f;
 
     private FasterList<WheelNode>                                   _sortedWheels;
     private ThreadSafeDictionary<int, FasterList<WheelNode>>        _wheelsByVehicle;
@@ -1194,7 +1194,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
 
         // Speed is normalised against 35% of the wheel's max speed, so the stiffness blend reaches
         // its moving value at that fraction. Example: max 20, v 3.5 gives 0.5.
-        var speed = rigidbodyState.velocity.magnitude / (wheelNode.actorMaxSpeed.maxSpeed * SLIP_RUSH_CRITICAL_MOVING_SPEED);
+        var speed = rigidbodyState.velocity.magnitude / (wheelNode.actorMaxSpeed.maxSpeed * MOVING_FRICTION_SPEED_FRACTION);
 
         speed = Mathf.Clamp01(speed);
 
@@ -1210,7 +1210,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
 
             stiffness += goingFasterDelta;
 
-            motorTorque = NO_SLIP_RUSH_CRITICAL_STILL_RUSH;
+            motorTorque = MIN_MOTOR_TORQUE;
         }
 
         WheelCollider wheelCollider = wheelNode.wheelComponent.wheelColliderData.wheelCollider;
@@ -1274,7 +1274,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
                 {
                     WheelCollider wheelCollider = wheelNode.wheelComponent.wheelColliderData.wheelCollider;
 
-                    _wheelFrictionCommands.Add(new WheelFrictionCommand(0f, NO_SLIP_RUSH_CRITICAL_STILL_RUSH, wheelCollider));
+                    _wheelFrictionCommands.Add(new WheelFrictionCommand(0f, MIN_MOTOR_TORQUE, wheelCollider));
                 }
 
                 if (force.sqrMagnitude > 0.001f)
