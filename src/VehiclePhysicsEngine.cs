@@ -233,7 +233,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
         {
             VehicleNode node = vehicles[i];
 
-            _vehicleInputs.Add(GetLocalVelocity(vehicles[i]));
+            _vehicleInputs.Add(GetVehicleInput(node));
             _gatheredVehicles.Add(node);
 
             SetupState(node);
@@ -1140,51 +1140,51 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
         }
     }
 
-    private Vector3 GetLocalVelocity(VehicleNode node)
+    private Vector3 GetVehicleInput(VehicleNode node)
     {
-        Vector3 desiredLocalTravelingSpeed = new Vector3(node.movementInput.x, node.movementInput.y, node.movementInput.z);
+        Vector3 input = node.movementInput;
 
         if (Settings.IsCameraSteeringEnabled() && node.owner.isLocalPlayer)
         {
-            desiredLocalTravelingSpeed.y = PlayerReverseLongitudinalForce(
+            input.y = CameraSteeringInput(
                 node.cameraSteering.angleToCamera,
                 node.movement.goesInReverse);
         }
 
-        return desiredLocalTravelingSpeed;
+        return input;
     }
 
-    private float PlayerReverseLongitudinalForce(float startingAngle, bool isReverse)
+    private float CameraSteeringInput(float startingAngle, bool isReverse)
     {
-        float longitudinalForce = 0;
+        float steeringInput = 0;
         float angle = Mathf.Abs(startingAngle);
-        float stillAngle = 45f;
+        float fullInputAngle = 45f;
 
-        // Camera angles within ±5° give no longitudinal input. Beyond that the magnitude rises
+        // Camera angles within ±5° give no steering input. Beyond that the magnitude rises
         // linearly and reaches 1 at 45°. The sign is flipped while reversing, so the camera
         // direction keeps its meaning.
         if (Mathf.Abs(startingAngle) > 5f)
         {
             if (startingAngle < 0)
             {
-                longitudinalForce = 1;
+                steeringInput = 1;
             }
             else if (startingAngle > 0)
             {
-                longitudinalForce = -1;
+                steeringInput = -1;
             }
 
-            float percentage = Mathf.Clamp01(angle / stillAngle);
+            float percentage = Mathf.Clamp01(angle / fullInputAngle);
 
-            longitudinalForce *= percentage;
+            steeringInput *= percentage;
 
             if (isReverse)
             {
-                longitudinalForce *= -1;
+                steeringInput *= -1;
             }
         }
 
-        return longitudinalForce;
+        return steeringInput;
     }
 
     private void StraightenTheWheelAngle(WheelNode wheelNode, RigidbodyState rigidbodyState)
