@@ -448,7 +448,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
                 node.wheelsState.wheelsChanged = false;
             }
 
-            AddDownForceToApply(node);
+            UpdateMovement(node);
 
             // Inputs were gathered on the main thread in the order of the gathered vehicles, so this
             // index matches even when vehicles are added or removed in between.
@@ -479,7 +479,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
                 RigidbodyState rigidbodyState = node.rigidbodyState.RBTS;
 
                 UpdateForcePoint(wheelNode, rigidbodyState);
-                StraightenTheWheelAngle(wheelNode, rigidbodyState);
+                UpdateWheelFriction(wheelNode, rigidbodyState);
                 AddWheelForces(rigidbodyState, wheelNode);
             }
         }
@@ -876,7 +876,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
         }
     }
 
-    private void AddDownForceToApply(VehicleNode node)
+    private void UpdateMovement(VehicleNode node)
     {
         Vector3 velocity = node.rigidbodyState.RBTS.velocity;
 
@@ -1187,7 +1187,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
         return steeringInput;
     }
 
-    private void StraightenTheWheelAngle(WheelNode wheelNode, RigidbodyState rigidbodyState)
+    private void UpdateWheelFriction(WheelNode wheelNode, RigidbodyState rigidbodyState)
     {
         var stiffness = wheelNode.actorWheelFriction.stoppedFrictionStiffness;
         var motorTorque = 0f;
