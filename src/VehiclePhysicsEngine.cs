@@ -596,12 +596,12 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
             // only reaches full strength with four wheels on the ground and is off with one.
             var dampingMultiplier = Mathf.Clamp01((node.groundedWheels.count - 1) / 3f);
 
-            var groundedLeft = 0f;
-            var groundedLeftHeight = Vector3.zero;
-            var heightDirectionLeft = Vector3.zero;
-            var groundedRight = 0f;
-            var groundedRightHeight = Vector3.zero;
-            var heightDirectionRight = Vector3.zero;
+            var slidingRear = 0f;
+            var forcePointSumRear = Vector3.zero;
+            var slipSumRear = Vector3.zero;
+            var slidingFront = 0f;
+            var forcePointSumFront = Vector3.zero;
+            var slipSumFront = Vector3.zero;
 
             for (var index = 0; index < wheels.Count; index++)
             {
@@ -609,49 +609,49 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
 
                 if (wheelNode.ground.grounded == false) continue;
 
-                var sideWayForceLateral = wheelNode.wheelSlip.sidewaysSlip;
+                var sidewaysSlip = wheelNode.wheelSlip.sidewaysSlip;
 
                 // Only wheels sliding sideways beyond the slip threshold contribute. Below it, the
                 // collider's own friction is left to handle grip.
-                if (Mathf.Abs(sideWayForceLateral) <= ASYMPTOTE_SLIP_ANGLE) continue;
+                if (Mathf.Abs(sidewaysSlip) <= ASYMPTOTE_SLIP_ANGLE) continue;
 
                 if (wheelNode.distanceFromCarCenter.distanceFactor < 0)
                 {
-                    groundedLeft++;
-                    groundedLeftHeight += wheelNode.actorForcePoint.forcePoint;
-                    heightDirectionLeft += wheelNode.wheelSlip.sidewaysSlip * wheelNode.wheelSlip.sidewaysDir;
+                    slidingRear++;
+                    forcePointSumRear += wheelNode.actorForcePoint.forcePoint;
+                    slipSumRear += wheelNode.wheelSlip.sidewaysSlip * wheelNode.wheelSlip.sidewaysDir;
                 }
                 else
                 {
-                    groundedRight++;
-                    groundedRightHeight += wheelNode.actorForcePoint.forcePoint;
-                    heightDirectionRight += wheelNode.wheelSlip.sidewaysSlip * wheelNode.wheelSlip.sidewaysDir;
+                    slidingFront++;
+                    forcePointSumFront += wheelNode.actorForcePoint.forcePoint;
+                    slipSumFront += wheelNode.wheelSlip.sidewaysSlip * wheelNode.wheelSlip.sidewaysDir;
                 }
             }
 
             var rb = node.rigidbodyComponent.rb;
 
-            if (groundedRight > 0)
+            if (slidingFront > 0)
             {
-                // The opposing impulse is the average slip vector of that side times the damping
+                // The opposing impulse is the average slip vector of that end times the damping
                 // multiplier. It is applied at the mean force point of the sliding wheels.
-                Vector3 correctionForce = -heightDirectionRight * (dampingMultiplier / groundedRight);
-                Vector3 heightPoint = groundedRightHeight / groundedRight;
+                Vector3 correctionForce = -slipSumFront * (dampingMultiplier / slidingFront);
+                Vector3 forcePoint = forcePointSumFront / slidingFront;
 
                 if (correctionForce.sqrMagnitude > 0.001f)
                 {
-                    _pendingForces.Add(new ForceCommand(rb, correctionForce, heightPoint, ForceMode.VelocityChange));
+                    _pendingForces.Add(new ForceCommand(rb, correctionForce, forcePoint, ForceMode.VelocityChange));
                 }
             }
 
-            if (groundedLeft > 0)
+            if (slidingRear > 0)
             {
-                Vector3 correctionForce = -heightDirectionLeft * (dampingMultiplier / groundedLeft);
-                Vector3 heightPoint = groundedLeftHeight / groundedLeft;
+                Vector3 correctionForce = -slipSumRear * (dampingMultiplier / slidingRear);
+                Vector3 forcePoint = forcePointSumRear / slidingRear;
 
                 if (correctionForce.sqrMagnitude > 0.001f)
                 {
-                    _pendingForces.Add(new ForceCommand(rb, correctionForce, heightPoint, ForceMode.VelocityChange));
+                    _pendingForces.Add(new ForceCommand(rb, correctionForce, forcePoint, ForceMode.VelocityChange));
                 }
             }
         }
@@ -898,7 +898,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
         if (_wheelsByVehicle.TryGetValue(node.ID, out wheels) && wheels.Count > 0)
         {
             float acceleration = 0;
-            float nodes = 0;
+            float enabledWheels = 0;
             float brakeForce = 0;
             float timeToMaxAcceleration = 0;
             float angularDamping = 0;
@@ -913,19 +913,19 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
                 timeToMaxAcceleration += wheelNode.actorAcceleration.timeToMaxAcceleration;
                 brakeForce += wheelNode.actorBrakes.brakeForce;
                 angularDamping += wheelNode.actorAngularDamping.angularDamping;
-                nodes += 1;
+                enabledWheels += 1;
             }
 
             // The average excludes disabled wheels. With every wheel disabled there is none to
             // take, and the last averages stay.
-            if (nodes == 0) return;
+            if (enabledWheels == 0) return;
 
-            var onePercent = 1 / nodes;
+            var inverseCount = 1 / enabledWheels;
 
-            node.throttle.acceleration = acceleration * onePercent;
-            node.brakes.brakeForce = brakeForce * onePercent;
-            node.throttle.timeToMaxAcceleration = timeToMaxAcceleration * onePercent;
-            node.rotationDamping.angularDamping = angularDamping * onePercent;
+            node.throttle.acceleration = acceleration * inverseCount;
+            node.brakes.brakeForce = brakeForce * inverseCount;
+            node.throttle.timeToMaxAcceleration = timeToMaxAcceleration * inverseCount;
+            node.rotationDamping.angularDamping = angularDamping * inverseCount;
         }
     }
 
