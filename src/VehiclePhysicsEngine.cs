@@ -102,7 +102,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
 
         // Both maps gain an entry together, so the anti-roll list exists for every vehicle that
         // has wheels.
-        if (_wheelsByVehicle.ContainsKey(wheelNode.owner.groupId) == false)
+        if (_wheelsByVehicle.ContainsKey(groupID) == false)
         {
             _wheelsByVehicle[groupID] = new FasterList<WheelNode>();
             _antiRollPairsByVehicle[groupID] = new FasterList<WheelNode>();
@@ -119,7 +119,7 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
     {
         int groupID = wheelNode.owner.groupId;
 
-        if (_wheelsByVehicle.ContainsKey(wheelNode.owner.groupId))
+        if (_wheelsByVehicle.ContainsKey(groupID))
         {
             _wheelsByVehicle[groupID].UnorderredRemove(wheelNode);
 
@@ -319,12 +319,8 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
         node.transformState.TTS = new TransformState(forward, right, localPosition);
 
         var rb = node.rigidbodyComponent.rb;
-        var c = rb.worldCenterOfMass;
-        var av = rb.angularVelocity;
-        var v = rb.velocity;
-        var m = rb.mass;
 
-        node.rigidbodyState.RBTS = new RigidbodyState(c, av, v, m);
+        node.rigidbodyState.RBTS = new RigidbodyState(rb.worldCenterOfMass, rb.angularVelocity, rb.velocity, rb.mass);
 
         FasterList<WheelNode> wheels;
 
@@ -1221,14 +1217,14 @@ internal sealed class VehiclePhysicsEngine : IQueryableNodeEngine, ICallBackOnAd
     private void UpdateForcePoint(WheelNode wheelNode, RigidbodyState rigidbodyState)
     {
         Vector3 currentCenterOfMass = rigidbodyState.worldCenterOfMass;
-        Vector3 desiredCenterOfMass = wheelNode.forcePointState.forcePointComponentTS;
-        Vector3 offset = currentCenterOfMass - desiredCenterOfMass;
+        Vector3 wheelForcePoint = wheelNode.forcePointState.forcePointComponentTS;
+        Vector3 offset = currentCenterOfMass - wheelForcePoint;
 
         // Only the vertical offset toward the centre of mass is kept, capped at 1 unit upward, so
         // the force point never rises more than 1 above the wheel's point.
         Vector3 limitedOffset = new Vector3(0, Mathf.Min(offset.y, 1f), 0);
 
-        wheelNode.actorForcePoint.forcePoint = desiredCenterOfMass + limitedOffset;
+        wheelNode.actorForcePoint.forcePoint = wheelForcePoint + limitedOffset;
     }
 
     private void UpdateSlopeScalar(WheelNode wheelNode)
